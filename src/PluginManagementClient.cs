@@ -45,7 +45,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
         private readonly TimeSpan _longDisconnectDelay = new TimeSpan(1, 0, 0);
 
         /// <summary>
-        /// Number of reconnects scheduled; used as the exponent of the backoff in OnDisconnected.
+        /// Reconnects scheduled since the last registration; the backoff exponent in OnDisconnected.
         /// </summary>
         private int _reconnectCount;
 
@@ -135,6 +135,12 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
                 catch (Exception e)
                 {
                     _Logger.Error(e, _AgentDeets.Name + " - ConnectAndRegister");
+
+                    // Dropping an unregistered link makes OnDisconnected schedule the retry.
+                    if (!Registered)
+                    {
+                        _rpcToUnifyingAgent?.Dispose();
+                    }
                 }
             });
         }
@@ -145,8 +151,8 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
             TimeSpan delay = new TimeSpan(0, 0, 0);
 
             // The first pass uses a zero delay. Later passes use the delay chosen by the last
-            // failure: 10 seconds after an IOException, 1 minute after a timeout, 1 hour after
-            // InvalidProgramException.
+            // failure: 10 seconds after an IOException, 1 minute after a timeout, 1 hour after a
+            // rejected handshake or any other error.
             do
             {
                 await Task.Delay(delay, cancellationToken);
@@ -170,8 +176,13 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
                 {
                     delay = _veryShortDisconnectDelay;
                 }
-                catch (InvalidProgramException)
+                catch (AuthenticationException)
                 {
+                    delay = _longDisconnectDelay;
+                }
+                catch (Exception e)
+                {
+                    _Logger?.Error(e, _AgentDeets.Name + " - ConnectToManagerAsync");
                     delay = _longDisconnectDelay;
                 }
             } while (stream == null && !cancellationToken.IsCancellationRequested);
@@ -210,6 +221,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
             // RPC call checks this flag first.
             await _remotePluginManager.RegisterSubAgentAsync(_AgentDeets).ConfigureAwait(false);
             Registered = true;
+            _reconnectCount = 0;
             _Logger?.Info(_AgentDeets.Name + " : Registered");
 
             // If disposal happened during registration, the available event is not raised and the
@@ -295,8 +307,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
                     TaskContinuationOptions.OnlyOnRanToCompletion,
                     TaskScheduler.Default);
 
-                // Nothing in this class resets the counter after a successful reconnect, so each
-                // later drop waits at least as long as the one before.
+                // A successful registration resets the counter.
                 _reconnectCount++;
             }
         }

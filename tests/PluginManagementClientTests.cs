@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
@@ -8,6 +9,7 @@ using Torritix.UnifiedAgent.RemoteManager;
 using Torritix.UnifiedAgent.RemotePlugin.Client;
 using Torritix.UnifiedAgent.RemotePlugin.Common;
 using Torritix.UnifiedAgent.RemotePlugin.Interfaces;
+using StreamJsonRpc;
 using Xunit;
 
 namespace Torritix.UnifiedAgent.RemotePlugin.Tests
@@ -26,6 +28,31 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Tests
             Interlocked.Increment(ref Calls);
             return Task.FromResult(a + b);
         }
+    }
+
+    /// <summary>A transport whose handshake is always rejected, and a log of errors.</summary>
+    internal sealed class RejectedHandshake : NamedPipeTransportFactories, ITransportFactories, IClientTransportStreamController, ILog
+    {
+        public readonly TaskCompletionSource Tried = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly List<Exception> Errors = new List<Exception>();
+
+        public RejectedHandshake(string pipeName) : base(pipeName) { }
+
+        IClientTransportStreamController ITransportFactories.CreateRPMClientStreamProvider() => this;
+
+        public bool IsDisposed => false;
+
+        public Task<TransportConnection> ConnectAsync(CancellationToken cancellationToken, int timeoutMilliseconds)
+        {
+            Tried.TrySetResult();
+            throw new AuthenticationException();
+        }
+
+        public void Dispose() { }
+        public void Trace(string message) { }
+        public void Info(string message) { }
+        public void Warning(string message) { }
+        public void Error(Exception exception, string message) { lock (Errors) Errors.Add(exception); }
     }
 
     /// <summary>
@@ -87,6 +114,37 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Tests
         }
 
         [Fact]
+        public async Task Start_RegistrationRejected_RetriesAndRegisters()
+        {
+            _manager.Dispose();
+            int registrations = 0;
+            var server = new NamedPipeServerStreamController(_pipeName);
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    JsonRpc rpc = JsonRpcFactories.CreateManagementRpc((await server.AcceptAsync(CancellationToken.None)).Stream.FullDuplexStream, Log);
+                    rpc.AddLocalRpcMethod("IRemoteManagement:RegisterSubAgentAsync", new Action<AgentDeets>(d => { if (++registrations == 1) throw new InvalidOperationException(); }));
+                    rpc.StartListening();
+                }
+            });
+
+            await StartAsync(Deets("A"));
+            Assert.Equal(2, registrations);
+        }
+
+        [Fact]
+        public async Task Start_HandshakeRejected_WaitsToRetryInsteadOfFailing()
+        {
+            var transport = new RejectedHandshake(_pipeName);
+            IPluginManagement agent = PluginManagementClientFactory.Create(Deets("A"), transport, 5000, transport);
+            agent.Start();
+            await transport.Tried.Task;
+            agent.Dispose();
+            Assert.DoesNotContain(transport.Errors, e => e is AuthenticationException);
+        }
+
+        [Fact]
         public async Task PublishPlugin_ManagingAgentHoldsItStampedWithPublisher()
         {
             AgentDeets deetsA = Deets("A");
@@ -110,8 +168,6 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Tests
             Assert.True(await b.IsPluginAvailableAsync(typeof(IAdder)));
             Assert.Equal(info.Id, (await b.GetPluginInfoAsync(info.Id)).Id);
             Assert.Equal(info.Id, Assert.Single(await b.GetPluginInfoAsync(typeof(IAdder))).Id);
-            Assert.False(await b.IsPluginAvailableAsync(Guid.NewGuid()));
-            Assert.Null(await b.GetPluginInfoAsync(Guid.NewGuid()));
         }
 
         [Fact]

@@ -72,7 +72,6 @@ namespace Torritix.UnifiedAgent.RemoteManager
                 lost.ForEach(p => _plugins.Remove(p.Id));
                 others = _links.Keys.ToList();
             }
-            _logger.Info($"{link.Agent?.Name} left; {lost.Count} plugin(s) lost.");
             foreach (PublishedPluginInfo info in lost)
             {
                 others.ForEach(l => l.RaisePluginLost(info));
@@ -87,7 +86,6 @@ namespace Torritix.UnifiedAgent.RemoteManager
                 _plugins[info.Id] = info;
                 links = _links.Keys.ToList();
             }
-            _logger.Info($"Plugin {info.Id} registered by {info.PublishingAgentInformation?.Name}.");
             links.ForEach(l => l.RaisePluginPublished(info));
         }
 
@@ -132,7 +130,6 @@ namespace Torritix.UnifiedAgent.RemoteManager
             public ValueTask RegisterSubAgentAsync(AgentDeets agentDeets)
             {
                 Agent = agentDeets;
-                _host._logger.Info($"Agent {agentDeets.Name} registered.");
                 return default;
             }
 
