@@ -118,14 +118,9 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
                     _Logger?.Info(_AgentDeets.Name +" : Attempting to connect to unifying agent. Please stand by...");
                     CancellationToken cancellationToken = _pluginDisposalCancellationSource.Token;
 
-                    Task connectTask = ConnectToManagerAsync(cancellationToken);
-                    await connectTask;
-
-                    Task registerTask = RegisterSubAgentAsync(cancellationToken);
-                    await registerTask;
-
-                    Task repulishTask = RepublishPluginsAsync(cancellationToken);
-                    await repulishTask;
+                    await ConnectToManagerAsync(cancellationToken);
+                    await RegisterSubAgentAsync(cancellationToken);
+                    await RepublishPluginsAsync(cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {
@@ -148,7 +143,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
         protected virtual async Task ConnectToManagerAsync(CancellationToken cancellationToken)
         {
             System.IO.Stream stream = null;
-            TimeSpan delay = new TimeSpan(0, 0, 0);
+            TimeSpan delay = TimeSpan.Zero;
 
             // The first pass uses a zero delay. Later passes use the delay chosen by the last
             // failure: 10 seconds after an IOException, 1 minute after a timeout, 1 hour after a
