@@ -96,13 +96,13 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
 
             // Each attempt first waits up to 5 seconds for the previous one, so two overlapping
             // attempts do not both build a connection and overwrite the shared fields.
-            Task _previousConnectionTask = _connectionAndRegistrationTask;
+            Task previousConnectionTask = _connectionAndRegistrationTask;
 
             _connectionAndRegistrationTask = Task.Run(async () =>
             {
-                if(_previousConnectionTask?.Wait(5000)==false)
+                if(previousConnectionTask?.Wait(5000)==false)
                 {
-                    _Logger?.Warning($"Waiting on previous connect task timed out! Task Status: {_previousConnectionTask?.Status}");
+                    _Logger?.Warning($"Waiting on previous connect task timed out! Task Status: {previousConnectionTask?.Status}");
                 }
 
                 // A connection that is still registered must not be replaced; reconnection is only
@@ -297,7 +297,7 @@ namespace Torritix.UnifiedAgent.RemotePlugin.Client
                 // The continuation runs only if the delay completes; disposal cancels the token,
                 // so a pending retry never starts after Dispose.
                 Task.Delay(delayReconnection, _pluginDisposalCancellationSource.Token).ContinueWith(
-                    antescedent => ConnectAndRegister(),
+                    antecedent => ConnectAndRegister(),
                     _pluginDisposalCancellationSource.Token,
                     TaskContinuationOptions.OnlyOnRanToCompletion,
                     TaskScheduler.Default);
